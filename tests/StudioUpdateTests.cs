@@ -12,10 +12,10 @@ namespace Evtatia.Tests {
 // Runs StudioUpdate.exe as a process against a studio and an installer compiled here.
 public sealed class StudioUpdateTests : IDisposable {
     readonly string root = Path.Combine(Path.GetTempPath(), "evtatia-" + Guid.NewGuid().ToString("N"));
-    readonly string install, studio, log, installer;
+    readonly string studio, log, installer;
 
     public StudioUpdateTests() {
-        install = Path.Combine(root, "install");
+        string install = Path.Combine(root, "install");
         Directory.CreateDirectory(Path.Combine(install, "runtime"));
         File.WriteAllText(Path.Combine(install, "runtime", "node.exe"), "");
         studio = Path.Combine(install, "Evtatia.exe");
