@@ -46,18 +46,18 @@ static class Studio {
             // Forces the window handle to exist before Application.Run, so BeginInvoke from the
             // wait callbacks has a target even if a signal arrives before the form is shown.
             _ = window.Handle;
-            RegisteredWaitHandle first = Watch(show, window, () => {
+            RegisteredWaitHandle showRegistration = Watch(show, window, () => {
                 if (window.WindowState == FormWindowState.Minimized) window.WindowState = FormWindowState.Normal;
                 window.Activate();
             });
-            RegisteredWaitHandle second = Watch(stop, window, window.Close);
+            RegisteredWaitHandle stopRegistration = Watch(stop, window, window.Close);
             try {
                 Application.Run(window);
             } finally {
                 // Registrations are removed before the using blocks dispose the events they wait
                 // on.
-                second.Unregister(null);
-                first.Unregister(null);
+                stopRegistration.Unregister(null);
+                showRegistration.Unregister(null);
             }
             return 0;
         } catch {
@@ -220,13 +220,13 @@ class StudioFrame : Form {
         if (close == null) return;
         // At 96 DPI: caption 42, buttons 44 wide, 3px top inset, button height 42 - 3 - 2 = 37.
         // Max keeps the height at least 1.
-        int captionHeight = Px(42), button = Px(44), icon = Px(3), height = Math.Max(1, captionHeight - icon - Px(2));
+        int captionHeight = Px(42), buttonWidth = Px(44), inset = Px(3), height = Math.Max(1, captionHeight - inset - Px(2));
         // Padding is assigned only when it changes, because each assignment starts a layout pass.
         if (Padding.Top != captionHeight) Padding = new Padding(0, captionHeight, 0, 0);
         int width = ClientSize.Width;
-        close.SetBounds(width - button, icon, button, height);
-        maximize.SetBounds(width - 2 * button, icon, button, height);
-        minimize.SetBounds(width - 3 * button, icon, button, height);
+        close.SetBounds(width - buttonWidth, inset, buttonWidth, height);
+        maximize.SetBounds(width - 2 * buttonWidth, inset, buttonWidth, height);
+        minimize.SetBounds(width - 3 * buttonWidth, inset, buttonWidth, height);
         // Below 550 scaled pixels, the back button shrinks to just the arrow, 35px wide.
         bool compact = width < Px(550);
         back.Text = compact ? "←" : "←  В студию";
@@ -292,8 +292,8 @@ class StudioFrame : Form {
         if (m.Msg == WM_NCHITTEST && maximize != null) {
             // Screen coordinates are packed as signed 16-bit words. Casting to short keeps
             // negative values on monitors left of or above the primary one.
-            int v = (int)m.LParam.ToInt64();
-            Point point = PointToClient(new Point((short)v, (short)(v >> 16)));
+            int position = (int)m.LParam.ToInt64();
+            Point point = PointToClient(new Point((short)position, (short)(position >> 16)));
             if (ClientRectangle.Contains(point) && point.Y < Padding.Top) {
                 int hit = HTCAPTION;
                 // The 3px resize strip at the top exists only when not maximized, since a
@@ -315,8 +315,8 @@ class StudioFrame : Form {
         // Under capture the release arrives as a client WM_LBUTTONUP in client coordinates. It
         // clicks only if released over the button, so dragging off cancels it.
         if (m.Msg == buttonUp && pressingMaximize) {
-            int v = (int)m.LParam.ToInt64();
-            bool inside = maximize.Bounds.Contains((short)v, (short)(v >> 16));
+            int position = (int)m.LParam.ToInt64();
+            bool inside = maximize.Bounds.Contains((short)position, (short)(position >> 16));
             pressingMaximize = false; Capture = false;
             if (inside) maximize.PerformClick();
             m.Result = IntPtr.Zero; return;

@@ -16,7 +16,7 @@ internal sealed class StudioWindow : StudioFrame {
 	private Uri home;
 	private IntPtr taskbarWindow;
 	private Microsoft.Web.WebView2.WinForms.WebView2 section;
-	private bool hostedSection;
+	private bool accountSection;
 
 	public StudioWindow() {
 		view = new Microsoft.Web.WebView2.WinForms.WebView2();
@@ -83,7 +83,7 @@ internal sealed class StudioWindow : StudioFrame {
 	private void UpdateCaption(Microsoft.Web.WebView2.WinForms.WebView2 surface, Uri uri) {
 		// Only the visible surface may set the caption.
 		if (surface != (section ?? view) || uri is null || !uri.IsAbsoluteUri) return;
-		var account = surface == section && hostedSection;
+		var account = surface == section && accountSection;
 		if (account ? !AccountSite(uri) : home == null || !SameHost(uri)) return;
 		if (!account && surface == section) {
 			SetCaptionSection("Просмотр");
@@ -133,13 +133,12 @@ internal sealed class StudioWindow : StudioFrame {
 				OpenPage(surface, target);
 		};
 		core.NavigationStarting += (_, e) => {
-			bool sameOrigin = Uri.TryCreate(e.Uri, UriKind.Absolute, out var target);
-			if (sameOrigin) {
+			if (Uri.TryCreate(e.Uri, UriKind.Absolute, out var target)) {
 				// The main view and file sections stay only on the studio host, and account
 				// sections stay only on the account site. Anything else is cancelled, and only
 				// user-initiated, non-redirected targets go on to OpenPage. URIs that fail to
 				// parse are always cancelled.
-				if ((surface == view || !hostedSection) ? SameHost(target) : AccountSite(target)) return;
+				if ((surface == view || !accountSection) ? SameHost(target) : AccountSite(target)) return;
 				e.Cancel = true;
 				if (e.IsUserInitiated && !e.IsRedirected) OpenPage(surface, target);
 			} else {
@@ -181,7 +180,7 @@ internal sealed class StudioWindow : StudioFrame {
 		// Only the visible surface may open pages: the main view while no section is open, or the
 		// current section.
 		if ((source == view && section is not null) || (source != view && source != section)) return;
-		var sourceAccount = source == section && hostedSection;
+		var sourceAccount = source == section && accountSection;
 		if (SameHost(target)) {
 			// An account section never opens studio pages.
 			if (sourceAccount) return;
@@ -192,7 +191,7 @@ internal sealed class StudioWindow : StudioFrame {
 		}
 		// If the target is the same kind of site as the current section, it loads in place instead
 		// of replacing the section.
-		if (source == section && hostedSection == AccountSite(target)) {
+		if (source == section && accountSection == AccountSite(target)) {
 			source.CoreWebView2.Navigate(target.AbsoluteUri);
 			return;
 		}
@@ -209,11 +208,11 @@ internal sealed class StudioWindow : StudioFrame {
 		surface.Dock = DockStyle.Fill;
 		surface.DefaultBackgroundColor = view.DefaultBackgroundColor;
 		section = surface;
-		hostedSection = AccountSite(target);
+		accountSection = AccountSite(target);
 		Controls.Add(surface);
 		surface.BringToFront();
 		SetEditorVisible(false);
-		status.Text = hostedSection ? "Открываем аккаунт…" : "Открываем файл…";
+		status.Text = accountSection ? "Открываем аккаунт…" : "Открываем файл…";
 		status.Visible = true;
 		status.BringToFront();
 		SetReturnToStudio(ReturnToStudio);
@@ -233,7 +232,7 @@ internal sealed class StudioWindow : StudioFrame {
 			};
 			core.WindowCloseRequested += (_, _) => QueueReturn(surface);
 			// Approving a device ends the account section and returns to the studio.
-			if (hostedSection) core.WebResourceResponseReceived += (_, e) => {
+			if (accountSection) core.WebResourceResponseReceived += (_, e) => {
 				if (e.Request.Method == "POST" && e.Response.StatusCode == 200 &&
 					Uri.TryCreate(e.Request.Uri, UriKind.Absolute, out var current) && AccountSite(current) &&
 					current.AbsolutePath == "/_desktop/device/approve") QueueReturn(surface);
@@ -275,7 +274,7 @@ internal sealed class StudioWindow : StudioFrame {
 		// The section is cleared before Dispose so that late events from the closing surface fail
 		// their surface == section checks and do nothing.
 		section = null;
-		hostedSection = false;
+		accountSection = false;
 		SetReturnToStudio(null);
 		UpdateCaption(view, view.Source);
 		status.Visible = false;
