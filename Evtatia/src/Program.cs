@@ -68,7 +68,7 @@ static class Studio {
     }
 
     /// <summary>
-    /// A timeout of -1 waits forever. Because the registration is not one-shot, every set of the
+    /// The wait never times out. Because the registration is not one-shot, every set of the
     /// auto-reset event runs the action again.
     /// </summary>
     static RegisteredWaitHandle Watch(WaitHandle signal, Form window, Action action) =>
@@ -77,7 +77,7 @@ static class Studio {
             // handle is already gone, and the signal is dropped.
             try { window.BeginInvoke(() => { if (!window.Disposing && !window.IsDisposed) action(); }); }
             catch (InvalidOperationException) { }
-        }, null, -1, false);
+        }, null, Timeout.Infinite, false);
 
     static void Signal(string action) {
         if (EventWaitHandle.TryOpenExisting(Instance + "." + action, out EventWaitHandle? signal))
@@ -431,7 +431,7 @@ class StudioFrame : Form {
                 // Invoke can arrive on a UI Automation thread, so the click is marshalled to the
                 // UI thread and the button state is checked again there.
                 if (!button.IsDisposed && button.IsHandleCreated)
-                    button.BeginInvoke(new Action(() => { if (!button.IsDisposed && button.Enabled && button.Visible) button.PerformClick(); }));
+                    button.BeginInvoke(() => { if (!button.IsDisposed && button.Enabled && button.Visible) button.PerformClick(); });
             }
         }
     }

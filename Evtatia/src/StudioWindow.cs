@@ -197,9 +197,9 @@ internal sealed class StudioWindow : StudioFrame {
 		}
 		// Posting the open lets the navigation event finish first. The visibility check is
 		// repeated before opening.
-		BeginInvoke((Action)(() => {
+		BeginInvoke(() => {
 			if (!IsDisposed && ((source == view && section == null) || source == section)) OpenSection(target);
-		}));
+		});
 	}
 
 	private async void OpenSection(Uri target) {
@@ -265,7 +265,7 @@ internal sealed class StudioWindow : StudioFrame {
 		if (IsDisposed || surface != section) return;
 		// The return is posted so it runs after the current WebView2 event handler finishes. The
 		// section is checked again because another section may have replaced it in the meantime.
-		BeginInvoke((Action)(() => { if (!IsDisposed && surface == section) ReturnToStudio(); }));
+		BeginInvoke(() => { if (!IsDisposed && surface == section) ReturnToStudio(); });
 	}
 
 	private void ReturnToStudio() {
@@ -289,7 +289,7 @@ internal sealed class StudioWindow : StudioFrame {
 		// the dialog throws or is cancelled.
 		var deferral = e.GetDeferral();
 		e.Handled = true;
-		BeginInvoke((Action)(() => {
+		BeginInvoke(() => {
 			try {
 				if (IsDisposed || (source != view && source != section)) {
 					e.Cancel = true;
@@ -304,6 +304,6 @@ internal sealed class StudioWindow : StudioFrame {
 				else e.Cancel = true;
 			} catch { e.Cancel = true; }
 			finally { deferral.Complete(); }
-		}));
+		});
 	}
 }
