@@ -23,7 +23,7 @@ static class Studio {
     [STAThread]
     static int Main(string[] args) {
         // Set before any window exists, so the taskbar groups this process under that ID.
-        SetCurrentProcessExplicitAppUserModelID("EVTATIA.Studio.Desktop");
+        SetCurrentProcessExplicitAppUserModelID(ShortcutIdentity.AppId);
         Application.EnableVisualStyles();
         Application.SetCompatibleTextRenderingDefault(false);
         try {
